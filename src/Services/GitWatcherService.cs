@@ -8,6 +8,7 @@ using System.Text;
 using System.Text.Json;
 using ProjectFlow.Agent.Models;
 using ProjectFlow.Agent.Models.Context;
+using ContextEntry = ProjectFlow.Agent.Models.Context.ContextEntry;
 
 namespace ProjectFlow.Agent.Services;
 

@@ -7,6 +7,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using ProjectFlow.Agent.Models;
 using ProjectFlow.Agent.Models.Context;
+using ContextEntry = ProjectFlow.Agent.Models.Context.ContextEntry;
 
 namespace ProjectFlow.Agent.Services;
 
@@ -531,7 +532,8 @@ public sealed class ProjectFlowApiClient
         string? Email,
         DateTime? ExpiresAt,
         int? MaxProjects,
-        int? ProjectsUsed);
+        int? ProjectsUsed,
+        bool IsTestCredential);
 
     /// <summary>
     /// Envia as entradas de contexto do projeto para a API como fonte de dados do contexto do LLM.

@@ -3,6 +3,7 @@ using System.Windows.Controls;
 using ProjectFlow.Agent.Components;
 using ProjectFlow.Agent.Models;
 using ProjectFlow.Agent.Models.Context;
+using ContextEntry = ProjectFlow.Agent.Models.Context.ContextEntry;
 using ProjectFlow.Agent.Services;
 
 namespace ProjectFlow.Agent.Views;

@@ -1,4 +1,5 @@
 using System.Windows;
+using ProjectFlow.Agent.Components;
 using ProjectFlow.Agent.Services;
 using Controls = System.Windows.Controls;
 
