@@ -24,6 +24,7 @@ public sealed class ProjectJobsTests
         var mcp = File.ReadAllText(Path.Combine(folder, ".mcp.json"));
         Assert.All(new[] { created.Id.ToString(), url, "client-1", "secret-1" }, value => Assert.Contains(value, agents + mcp));
         Assert.DoesNotContain("__", agents + mcp);
+        Assert.DoesNotContain("secret-1", agents);
         Assert.Contains(".mcp.json", File.ReadAllLines(Path.Combine(folder, ".gitignore")));
         Assert.True(File.Exists(Path.Combine(folder, "docs", "project", "doc-sync.md")));
         Assert.Equal(created.Id, (await api.VerifyProjectAsync(url, key)).Result!.ProjectId);
