@@ -58,7 +58,7 @@ public partial class MainWindow : Window
 
     private void ShowDetail(LocalProject project) =>
         ContentHost.Content = new ProjectDetailView(
-            project, _settingsService, _templateService, ShowProjects, p => ShowForm(p), RefreshProjectLabel,
+            project, _settingsService, _templateService, ShowProjects, ShowForm, RefreshProjectLabel,
             _apiClient, _gitWatcherService, _backgroundSyncService, SetGlobalBusy);
 
     private void ShowForm(LocalProject? existing) =>
