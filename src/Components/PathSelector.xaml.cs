@@ -5,11 +5,14 @@ using Microsoft.Win32;
 namespace ProjectFlow.Agent.Components;
 
 /// <summary>
-/// Caixa de texto com botão de procurar pasta. PathChanged sai a cada mudança do caminho, digitado
-/// ou escolhido.
+/// Caixa de texto com botão de procurar pasta. PathChanged sai quando um caminho é escolhido: pelo
+/// "Procurar..." ou ao sair da caixa de texto, e só se ele for diferente do último informado. Digitar
+/// não dispara nada, e SelectedPath definido pelo código também não, mas passa a contar como o último.
 /// </summary>
 public partial class PathSelector : UserControl
 {
+    private string _lastPath = string.Empty;
+
     public PathSelector()
     {
         InitializeComponent();
@@ -20,15 +23,25 @@ public partial class PathSelector : UserControl
     public string? SelectedPath
     {
         get => PathTextBox.Text;
-        set => PathTextBox.Text = value ?? string.Empty;
+        set => PathTextBox.Text = _lastPath = value ?? string.Empty;
     }
 
     private void BrowseButton_Click(object sender, RoutedEventArgs e)
     {
         var dialog = new OpenFolderDialog { Title = "Selecione a pasta do repositório" };
         if (dialog.ShowDialog(Window.GetWindow(this)) == true)
+        {
             PathTextBox.Text = dialog.FolderName;
+            RaiseIfChanged();
+        }
     }
 
-    private void PathTextBox_TextChanged(object sender, TextChangedEventArgs e) => PathChanged?.Invoke(PathTextBox.Text);
+    private void PathTextBox_LostFocus(object sender, RoutedEventArgs e) => RaiseIfChanged();
+
+    private void RaiseIfChanged()
+    {
+        if (PathTextBox.Text == _lastPath) return;
+        _lastPath = PathTextBox.Text;
+        PathChanged?.Invoke(_lastPath);
+    }
 }
