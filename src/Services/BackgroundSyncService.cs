@@ -140,11 +140,26 @@ public sealed class BackgroundSyncService
     {
         while (!ct.IsCancellationRequested)
         {
-            var settings = await _settingsService.LoadAsync(ct);
-            // Interval is re-read every cycle and clamped to at least one minute, so zero or
-            // negative settings cannot spin the loop.
-            var interval = TimeSpan.FromMinutes(Math.Max(1, settings.SyncIntervalMinutes));
-            await SyncCurrentProjectAsync(ct);
+            // A failed cycle is recorded and retried after a minute instead of ending the loop.
+            var interval = TimeSpan.FromMinutes(1);
+            try
+            {
+                var settings = await _settingsService.LoadAsync(ct);
+                // Interval is re-read every cycle and clamped to at least one minute, so zero or
+                // negative settings cannot spin the loop.
+                interval = TimeSpan.FromMinutes(Math.Max(1, settings.SyncIntervalMinutes));
+                await SyncCurrentProjectAsync(ct);
+            }
+            catch (OperationCanceledException)
+            {
+                break;
+            }
+            catch (Exception ex)
+            {
+                LastError = ex.Message;
+                LastStatus = "Erro ao sincronizar.";
+            }
+
             await Task.Delay(interval, ct);
         }
     }

@@ -240,13 +240,14 @@ public sealed class GitWatcherService
 
     /// <summary>
     /// Returns only stdout; any start failure or exception yields an empty string, which callers
-    /// treat as "no changes". Stderr is redirected but not read.
+    /// treat as "no changes". Stderr is drained in the background and discarded, so a long stream
+    /// of warnings cannot fill its pipe and stall git. Paths are printed unquoted, accents included.
     /// </summary>
     public static string RunGit(string workingDir, string arguments)
     {
         try
         {
-            var psi = new ProcessStartInfo("git", arguments)
+            var psi = new ProcessStartInfo("git", $"-c core.quotepath=false {arguments}")
             {
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
@@ -263,6 +264,7 @@ public sealed class GitWatcherService
             if (process is null)
                 return string.Empty;
 
+            process.BeginErrorReadLine();
             var output = process.StandardOutput.ReadToEnd();
             process.WaitForExit();
             return output;

@@ -49,7 +49,8 @@ public static class MachineFingerprintService
 
             // Only the first row with a non-blank value is used; a machine reporting several rows
             // yields that first one.
-            foreach (ManagementBaseObject row in searcher.Get())
+            using var rows = searcher.Get();
+            foreach (ManagementBaseObject row in rows)
             {
                 using (row)
                 {

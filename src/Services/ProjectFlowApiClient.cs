@@ -205,9 +205,8 @@ public sealed class ProjectFlowApiClient
     {
         try
         {
-            // The project key is concatenated as is, with no escaping, so a key containing "/",
-            // "?" or "#" changes the request path.
-            using var response = await SendAsync(HttpMethod.Get, Url(baseUrl, "/projects/verify/" + projectKey), ct);
+            // The project key is escaped, so a key containing "/", "?" or "#" stays one path segment.
+            using var response = await SendAsync(HttpMethod.Get, Url(baseUrl, "/projects/verify/" + Uri.EscapeDataString(projectKey)), ct);
             if (!response.IsSuccessStatusCode)
             {
                 // Log do erro para diagnóstico.

@@ -108,6 +108,17 @@ public sealed class TemplateService
                     ? await File.ReadAllTextAsync(destPath, ct)
                     : null;
 
+                // .mcp.json/mcp.json carregam o client secret do agente e
+                // não devem ser versionados — entram no .gitignore, mesmo quando já
+                // estão iguais ao template.
+                if (fileName.Equals(".mcp.json", StringComparison.OrdinalIgnoreCase)
+                    || fileName.Equals("mcp.json", StringComparison.OrdinalIgnoreCase))
+                {
+                    // Git expects forward slashes, so Windows separators are converted before the
+                    // entry is written.
+                    await EnsureGitIgnoreEntryAsync(projectRootPath, relativePath.Replace('\\', '/'), ct);
+                }
+
                 // Sincroniza com o template (corrige drift, inclusive placeholders
                 // de outro ambiente deixados por uma versão anterior).
                 if (existingContent == expectedContent)
@@ -118,16 +129,6 @@ public sealed class TemplateService
 
                 await File.WriteAllTextAsync(destPath, expectedContent, ct);
                 updated.Add(relativePath);
-
-                // .mcp.json/mcp.json carregam o client secret do agente e
-                // não devem ser versionados — entram no .gitignore.
-                if (fileName.Equals(".mcp.json", StringComparison.OrdinalIgnoreCase)
-                    || fileName.Equals("mcp.json", StringComparison.OrdinalIgnoreCase))
-                {
-                    // Git expects forward slashes, so Windows separators are converted before the
-                    // entry is written.
-                    await EnsureGitIgnoreEntryAsync(projectRootPath, relativePath.Replace('\\', '/'), ct);
-                }
 
                 continue;
             }

@@ -54,7 +54,7 @@ public sealed class DiffParserTests
     }
 
     [Fact]
-    public void Deletion_only_hunk_gives_nothing_and_a_non_cs_file_is_taken_whole()
+    public void Deletion_only_hunks_and_a_deleted_file_give_nothing_and_a_non_cs_file_is_taken_whole()
     {
         var root = TestFiles.NewDirectory();
         File.WriteAllText(Path.Combine(root, "notes.md"), "# Notas\r\nnova\r\nfim");
@@ -63,6 +63,12 @@ public sealed class DiffParserTests
             @@ -3,2 +2,0 @@
             -removed
             -also removed
+            diff --git a/Old.cs b/Old.cs
+            deleted file mode 100644
+            --- a/Old.cs
+            +++ /dev/null
+            @@ -1 +0,0 @@
+            -gone
             +++ b/notes.md
             @@ -1,2 +1,3 @@
              # Notas

@@ -28,6 +28,25 @@ public sealed class SyncJobsTests
     }
 
     [Fact]
+    public async Task Git_watcher_is_not_stalled_by_a_long_stream_of_git_warnings()
+    {
+        var (api, url) = await TestFiles.NewAgentAsync();
+        var folder = new string('d', 200) + "/" + new string('e', 200);
+        var files = Enumerable.Range(0, 150).Select(i => $"{folder}/{i:000}{new string('f', 200)}.md").ToList();
+        var repo = TestFiles.NewRepository(files.Select(f => (f, "a\n")).ToArray());
+        // Com autocrlf, o git avisa no stderr, arquivo por arquivo, que o LF vai virar CRLF.
+        GitWatcherService.RunGit(repo, "config core.autocrlf true");
+        files.ForEach(f => File.WriteAllText(Path.Combine(repo, f), "a\nb\n"));
+        var (id, _) = await TestFiles.LinkProjectAsync(api, url, repo);
+        await api.SetCurrentAgentProjectAsync(url, id);
+        var watcher = new GitWatcherService(await TestFiles.SettingsForAsync(url), api);
+
+        await watcher.SyncNowAsync().WaitAsync(TimeSpan.FromSeconds(60));
+
+        Assert.Equal(150, (await api.GetSnapshotAsync(url, id))!.ContextEntries.Count);
+    }
+
+    [Fact]
     public async Task Snapshot_sync_writes_current_state_and_reports_a_missing_folder()
     {
         var (api, url) = await TestFiles.NewAgentAsync();
@@ -49,6 +68,23 @@ public sealed class SyncJobsTests
         await api.SetAgentProjectLocalPathAsync(url, id, Path.Combine(folder, "apagada"));
         await sync.SyncCurrentProjectAsync();
         Assert.Contains("não existe", sync.LastError);
+    }
+
+    [Fact]
+    public async Task Background_sync_records_an_unreadable_settings_file_and_still_stops()
+    {
+        var (api, _) = await TestFiles.NewAgentAsync();
+        var settingsPath = Path.Combine(TestFiles.NewDirectory(), "agent.settings.json");
+        File.WriteAllText(settingsPath, "{ corrompido");
+        var sync = new BackgroundSyncService(new AgentSettingsService(settingsPath), api, new ContextFileWriter(), new DocSyncRotationService());
+
+        await sync.StartAsync();
+        for (var i = 0; i < 100 && sync.LastError is null; i++)
+            await Task.Delay(50);
+        await sync.StopAsync();
+
+        Assert.NotNull(sync.LastError);
+        Assert.Equal("Erro ao sincronizar.", sync.LastStatus);
     }
 
     [Fact]

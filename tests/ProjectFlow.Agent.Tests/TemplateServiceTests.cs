@@ -16,13 +16,19 @@ public sealed class TemplateServiceTests
         var templates = new TemplateService();
 
         var first = await templates.ApplyAsync(folder, "http://api", "client", "secret-1", Guid.NewGuid());
-        var second = await templates.ApplyAsync(folder, "http://api", "client", "secret-2", Guid.NewGuid());
+        var projectId = Guid.NewGuid();
+        var second = await templates.ApplyAsync(folder, "http://api", "client", "secret-2", projectId);
 
         Assert.Equal(["AGENT.md"], first.Removed);
         Assert.False(File.Exists(Path.Combine(folder, "AGENT.md")));
         Assert.Equal("minhas anotações", File.ReadAllText(docSync));
         Assert.Contains(Path.Combine("docs", "project", "doc-sync.md"), second.Skipped);
         Assert.Contains("secret-2", File.ReadAllText(Path.Combine(folder, ".mcp.json")));
+        Assert.Single(File.ReadAllLines(Path.Combine(folder, ".gitignore")), ".mcp.json");
+
+        // .mcp.json já igual ao template: a entrada do .gitignore volta mesmo assim.
+        File.Delete(Path.Combine(folder, ".gitignore"));
+        await templates.ApplyAsync(folder, "http://api", "client", "secret-2", projectId);
         Assert.Single(File.ReadAllLines(Path.Combine(folder, ".gitignore")), ".mcp.json");
     }
 

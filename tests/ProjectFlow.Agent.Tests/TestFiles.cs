@@ -50,7 +50,10 @@ internal static class TestFiles
         var repo = NewDirectory();
         GitWatcherService.RunGit(repo, "init -q");
         foreach (var (path, content) in files)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(repo, path))!);
             File.WriteAllText(Path.Combine(repo, path), content);
+        }
         GitWatcherService.RunGit(repo, "add -A");
         GitWatcherService.RunGit(repo, "-c user.name=Teste -c user.email=teste@example.com commit -q -m inicial");
         return repo;

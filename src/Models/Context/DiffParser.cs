@@ -12,7 +12,11 @@ namespace ProjectFlow.Agent.Models.Context;
 /// </summary>
 public static class DiffParser
 {
-    private static readonly Regex FileHeaderRegex = new(@"^\+\+\+ b/(.+)$", RegexOptions.Compiled);
+    /// <summary>
+    /// A deleted file's "+++ /dev/null" also counts as a header, with no file name, so it ends the
+    /// previous hunk instead of joining it.
+    /// </summary>
+    private static readonly Regex FileHeaderRegex = new(@"^\+\+\+ (?:b/(.+)|/dev/null\r?)$", RegexOptions.Compiled);
     /// <summary>
     /// Captures the new-side start and optional count, e.g. "@@ -10,4 +12,3 @@" gives 12 and 3; an
     /// omitted count means one line.
@@ -37,10 +41,12 @@ public static class DiffParser
             }
 
             // Only added lines, without the '+', form the fallback snapshot; a hunk that only
-            // deletes yields no entry.
+            // deletes yields no entry, but still ends here so the next file's header lines stay out.
             var snapshot = hunkLines.Where(line => line.StartsWith('+')).Select(line => line[1..]).ToList();
             if (snapshot.Count == 0)
             {
+                hunkLines.Clear();
+                inHunk = false;
                 return;
             }
 
