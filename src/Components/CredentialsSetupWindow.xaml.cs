@@ -22,9 +22,9 @@ public partial class CredentialsSetupWindow : Window
         // "abort", not "continue with no credential".
         if (DialogResult != true)
         {
-            // Only SaveButton_Click sets DialogResult to true, so a successful save is the sole
-            // way to close.
-            e.Cancel = true;
+            // Only SaveButton_Click sets DialogResult to true; any other close answers false, and the
+            // caller then shuts the agent down.
+            DialogResult = false;
         }
 
         base.OnClosing(e);

@@ -21,10 +21,12 @@ public partial class GuideView : UserControl
         _fileName = fileName;
         _onFinished = onFinished;
         // Bottom is checked once after loading so a short guide can enable Concluir without
-        // scrolling. Later extent changes raise ScrollChanged, which repeats the check.
+        // scrolling; the layout is updated first so the extent covers the new content. Later
+        // extent changes raise ScrollChanged, which repeats the check.
         Loaded += (_, _) =>
         {
             LoadContent();
+            GuideRichTextBox.UpdateLayout();
             CheckScrolledToBottom();
         };
     }
@@ -34,9 +36,9 @@ public partial class GuideView : UserControl
         // Procura o guia em docs/ ao lado da instalacao e, em dev, em docs/ na pasta do solution.
         // Tenta os dois caminhos antes de desistir.
         var candidate = Path.Combine(AppContext.BaseDirectory, "..", "docs", _fileName);
-        // This fallback climbs six levels from the base directory and expects the file there
-        // directly, with no docs folder.
-        var alternate = Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", "..", _fileName);
+        // This fallback climbs six levels from the base directory and expects the file in the docs
+        // folder there.
+        var alternate = Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", "..", "docs", _fileName);
         // When both files exist, the installed location wins.
         var path = File.Exists(candidate) ? candidate : File.Exists(alternate) ? alternate : null;
         GuideDocument.Blocks.Clear();

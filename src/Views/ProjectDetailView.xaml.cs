@@ -99,6 +99,7 @@ public partial class ProjectDetailView : UserControl
         // open being aborted.
         var chosenProfile = profiles.Count > 0 ? PickProfile(profiles) : null;
 
+        var launched = false;
         try
         {
             // `--profile` precisa vir ANTES do caminho da pasta: com o caminho primeiro,
@@ -117,14 +118,20 @@ public partial class ProjectDetailView : UserControl
                 UseShellExecute = true
             };
             System.Diagnostics.Process.Start(startInfo);
+            launched = true;
 
             // The project is marked current on the server only after the editor process has been
             // started, so a failed launch leaves the active project unchanged.
             var settings = await _settingsService.LoadAsync();
-            await _apiClient.SetCurrentAgentProjectAsync(settings.ApiUrl, _project.ProjectId);
+            var result = await _apiClient.SetCurrentAgentProjectAsync(settings.ApiUrl, _project.ProjectId);
+            if (!result.Success)
+            {
+                DevToolsMessageBox.Warning(Window.GetWindow(this), result.Error ?? "Não foi possível marcar este projeto como ativo.", "Abrir no VS Code");
+                return;
+            }
 
-            // The local flag is updated only after the server call returns, and BindProject then
-            // re-renders the badge and the button state from it.
+            // The local flag is updated only after the server accepts the change, and BindProject
+            // then re-renders the badge and the button state from it.
             _project.IsCurrent = true;
             BindProject();
             _refreshShellProjectLabel();
@@ -132,7 +139,9 @@ public partial class ProjectDetailView : UserControl
         catch
         {
             DevToolsMessageBox.Warning(Window.GetWindow(this),
-                "Não foi possível abrir o VS Code. Verifique se ele está instalado e no PATH.",
+                launched
+                    ? "O VS Code abriu, mas não foi possível marcar este projeto como ativo."
+                    : "Não foi possível abrir o VS Code. Verifique se ele está instalado e no PATH.",
                 "Abrir no VS Code");
         }
     }

@@ -119,10 +119,10 @@ public partial class ProjectFormView : Controls.UserControl
         var sb = new StringBuilder();
         foreach (var ch in input.Trim().ToLowerInvariant())
         {
-            // Letters and digits are kept, including accented ones. Space, hyphen and underscore
-            // become '-', and every other character, including '.', is dropped.
+            // Letters and digits are kept, including accented ones. Space, hyphen, underscore and
+            // '.' become '-', and every other character is dropped.
             if (char.IsLetterOrDigit(ch)) sb.Append(ch);
-            else if (ch is ' ' or '-' or '_') sb.Append('-');
+            else if (ch is ' ' or '-' or '_' or '.') sb.Append('-');
         }
         // Only leading and trailing hyphens are trimmed. Repeated separators stay, so "My  App_"
         // gives "my--app".

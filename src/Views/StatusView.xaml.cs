@@ -1,4 +1,5 @@
 using System.Windows.Controls;
+using ProjectFlow.Agent.Models;
 using ProjectFlow.Agent.Services;
 
 namespace ProjectFlow.Agent.Views;
@@ -26,7 +27,18 @@ public partial class StatusView : UserControl
 
     private async Task RefreshAsync()
     {
-        var settings = await _settingsService.LoadAsync();
+        AgentSettings settings;
+        try
+        {
+            settings = await _settingsService.LoadAsync();
+        }
+        catch (Exception ex)
+        {
+            // Configurações ilegíveis: o erro aparece na tela em vez de derrubar o app.
+            ErrorText.Text = $"Erro: {ex.Message}";
+            return;
+        }
+
         // Only the first project flagged IsCurrent is shown; an empty list or none flagged falls
         // through to the "nenhum" text.
         var currentProject = (await _apiClient.ListAgentProjectsAsync(settings.ApiUrl))
