@@ -183,6 +183,14 @@ public partial class ProjectDetailView : UserControl
             SetBusy(false);
         }
 
+        // O snapshot só conta como atualizado quando a sincronização registrou sucesso.
+        if (!_backgroundSyncService.LastStatus.StartsWith("Sincronizado", StringComparison.Ordinal))
+        {
+            DevToolsMessageBox.Warning(Window.GetWindow(this),
+                _backgroundSyncService.LastError ?? _backgroundSyncService.LastStatus, "Atualizar contexto");
+            return;
+        }
+
         DevToolsMessageBox.Info(Window.GetWindow(this),
             $"Contexto de \"{_project.Name}\" atualizado.", "Atualizar contexto");
     }
@@ -396,6 +404,14 @@ public partial class ProjectDetailView : UserControl
         finally
         {
             SetBusy(false);
+        }
+
+        // Uma lista vazia (pasta fora de um repositório, git ausente) faria o servidor apagar todo o
+        // contexto do projeto.
+        if (files.Count == 0)
+        {
+            DevToolsMessageBox.Warning(Window.GetWindow(this), "Nenhum arquivo rastreado pelo Git foi encontrado na pasta do projeto; nada foi removido.", "Limpar contexto órfão");
+            return;
         }
 
         var settings = await _settingsService.LoadAsync();
