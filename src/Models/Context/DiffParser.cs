@@ -41,12 +41,10 @@ public static class DiffParser
             }
 
             // Only added lines, without the '+', form the fallback snapshot; a hunk that only
-            // deletes yields no entry, but still ends here so the next file's header lines stay out.
+            // deletes yields no entry.
             var snapshot = hunkLines.Where(line => line.StartsWith('+')).Select(line => line[1..]).ToList();
             if (snapshot.Count == 0)
             {
-                hunkLines.Clear();
-                inHunk = false;
                 return;
             }
 
